@@ -83,9 +83,10 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             this.pictureBoxQr.Location = new Point(0, 50);
             this.pictureBoxQr.Click += new EventHandler(this.QrClick);
 
-            this.Controls.Add(this.labelControl);
+            // The label fills the form, so it is added last to lie behind the QR code and the button.
             this.Controls.Add(this.pictureBoxQr);
             this.Controls.Add(this.closeButton);
+            this.Controls.Add(this.labelControl);
 
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.FormBorderEffect = FormBorderEffect.Shadow;
@@ -163,7 +164,9 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
                 Foreground = Color.Black,
             };
 
-            return writer.Write(String.Format("{{\"ip\":\"{0}\", \"port\": {1}}}", SmartKitchenScreenPlugin.GetLocalIPAddress(), Properties.Settings.Default.HTTP_PORT));
+            // Copied into a 32-bit bitmap: Mono's PictureBox draws nothing for the 24-bit one that
+            // BitmapRenderer makes.
+            return new Bitmap(writer.Write(String.Format("{{\"ip\":\"{0}\", \"port\": {1}}}", SmartKitchenScreenPlugin.GetLocalIPAddress(), Properties.Settings.Default.HTTP_PORT)));
         }
 
         public void setVisible(bool state)
