@@ -79,7 +79,7 @@ namespace DevExpress.XtraEditors
     {
         public LabelControl()
         {
-            // Like the real control, the label sizes itself to its text.
+            // The label sizes itself to its text and padding, so a padded title is not cut off.
             AutoSize = true;
         }
 
