@@ -37,11 +37,8 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
 
         public void InitializeComponent()
         {
-            int width = FORM_WIDTH;
-            int height = FORM_HEIGHT;
-
-            this.MinimumSize = new Size(width, height);
-            ClientSize = new Size(width, height);
+            this.MinimumSize = new Size(FORM_WIDTH, FORM_HEIGHT);
+            ClientSize = new Size(FORM_WIDTH, FORM_HEIGHT);
 
             this.AutoSize = true;
             this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -61,9 +58,9 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             this.labelControl.Location = new System.Drawing.Point(0, 0);
             this.labelControl.Padding = new Padding(20, 20, 20, 20);
             this.labelControl.Name = "labelControl1";
-            this.labelControl.Size = new System.Drawing.Size(width, 39);
+            this.labelControl.Size = new System.Drawing.Size(FORM_WIDTH, 39);
             this.labelControl.TabIndex = 0;
-            this.labelControl.Width = width;
+            this.labelControl.Width = FORM_WIDTH;
             this.labelControl.Text = l10n.GetString("window-qr-title", TranslationService.Args("plugin", "SmartKitchen for Syrve"), null);
 
             this.closeButton = new SimpleButton();
@@ -79,7 +76,7 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             this.pictureBoxQr = new PictureBox();
             this.pictureBoxQr.SizeMode = PictureBoxSizeMode.AutoSize;
             this.pictureBoxQr.Size = new Size(BARCODE_WIDTH, BARCODE_HEIGHT);
-            this.pictureBoxQr.Image = getQRImgae();
+            this.pictureBoxQr.Image = getQRImage();
             this.pictureBoxQr.Location = new Point(0, 50);
             this.pictureBoxQr.Click += new EventHandler(this.QrClick);
 
@@ -148,15 +145,15 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             }
         }
 
-        private Image getQRImgae()
+        private Image getQRImage()
         {
             BarcodeWriter writer = new BarcodeWriter();
             writer.Format = BarcodeFormat.QR_CODE;
             // PureBarcode renders only the code, without the encoded text beneath it.
             writer.Options = new EncodingOptions()
             {
-                Width = 300,
-                Height = 300,
+                Width = BARCODE_WIDTH,
+                Height = BARCODE_HEIGHT,
                 PureBarcode = true
             };
             writer.Renderer = new BitmapRenderer()
