@@ -61,7 +61,7 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
 					data = new ConfigData();
 				}
 
-				string json = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
+				string json = JsonConvert.SerializeObject(data, Formatting.Indented);
 				string directoryPath = Path.GetDirectoryName(ConfigFilePath);
 				if (!string.IsNullOrEmpty(directoryPath))
 				{

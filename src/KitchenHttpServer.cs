@@ -392,10 +392,10 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             var clientIp = context.Request.RemoteEndPoint?.Address.ToString() ?? "unknown";
             // The device slot is claimed before the action is checked, so even a request with a
             // missing or unknown action keeps its client registered.
-            if (!TryRegisterClient(clientIp, out var activeClients, out var maxVirtualPersonal))
+            if (!TryRegisterClient(clientIp, out var activeClients, out var virtualDeviceLimit))
             {
                 PluginDebugLog.Warn($"HTTP request #{requestId} rejected: virtual device limit reached " +
-                    $"({activeClients}/{maxVirtualPersonal})");
+                    $"({activeClients}/{virtualDeviceLimit})");
                 await WriteStringAsync(context, ComposeBadPinResponse(l10n.GetString("msg-virtual-devices-error"))).ConfigureAwait(false);
                 return;
             }
@@ -409,7 +409,7 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
             var action = command.Action.Trim().ToLowerInvariant();
             PluginDebugLog.Info(
                 $"HTTP request #{requestId}: method={context.Request.HttpMethod}, action={action}, " +
-                $"client={clientIp}, active clients={activeClients}/{maxVirtualPersonal}");
+                $"client={clientIp}, active clients={activeClients}/{virtualDeviceLimit}");
             switch (action)
             {
                 case "init":
@@ -765,7 +765,7 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
                 // Marking codes are written as the user of the PIN from settings, not the PIN sent
                 // by the screen. A wrong or missing setting PIN makes AuthenticateByPin throw, and
                 // the request ends in a 500.
-                var credentials = PluginContext.Operations.AuthenticateByPin(RenviNo.SyrvePOS.SmartKitchenScreenPlugin.Properties.Settings.Default.MARK_SCAN_PIN);
+                var credentials = PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.MARK_SCAN_PIN);
                 FrontApiCompatibility.ChangeOrderItemMarkingCode(markingCode, result.Item1, result.Item2, credentials);
             }
             catch (Exception exception)
@@ -1084,7 +1084,7 @@ namespace RenviNo.SyrvePOS.SmartKitchenScreenPlugin
                 id = item.Id.ToString(),
                 productId = item.Product.Id.ToString(),
                 name = item.Product.Name,
-                OEANC = RenviNo.SyrvePOS.SmartKitchenScreenPlugin.Properties.Settings.Default.MARK_SCAN_ENABLED
+                OEANC = Properties.Settings.Default.MARK_SCAN_ENABLED
                     ? FrontApiCompatibility.GetOuterEconomicActivityNomenclatureCode(item.Product)
                     : null,
                 kitchenName = item.Product.KitchenName,
